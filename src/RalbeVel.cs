@@ -20,7 +20,7 @@ namespace GarvaTor
     /// service uuid, readId and writeId strings built in OnAdvertisementReceived, so those strings
     /// must stay stable for a toy.
     /// </summary>
-    class RalbeVel
+    public class RalbeVel
     {
         // 存储设备
         Dictionary<string, BluetoothLEDevice> deviceCache = new Dictionary<string, BluetoothLEDevice>();
