@@ -347,7 +347,7 @@ namespace GarvaTor
                             }
                             
 
-                            mRes = Regex.Matches(contentJson, "(?<=s:)(false|true)");
+                            mRes = Regex.Matches(contentJson, "(?<=[{,]s:)(false|true)");
 
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
@@ -365,9 +365,7 @@ namespace GarvaTor
                             }
 
 
-                            // The pos: key is tested as well as the s: and o: keys. The lookbehind
-                            // for s: also matches inside pos:, so if s: itself is absent, a true
-                            // pos: sets SUCTION too.
+                            // The pos: key is tested as well as the s: and o: keys.
                             mRes = Regex.Matches(contentJson, "(?<=pos:)(false|true)");
 
 
@@ -480,7 +478,7 @@ namespace GarvaTor
                             }
 
 
-                            mRes = Regex.Matches(contentJson, "(?<=s:)(false|true)");
+                            mRes = Regex.Matches(contentJson, "(?<=[{,]s:)(false|true)");
 
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
@@ -577,6 +575,14 @@ namespace GarvaTor
             
             if (brilenorMessageEvent != null)
                 brilenorMessageEvent(BrilenorNotifyType.SCAN_START,"");
+        }
+
+        /// <summary>
+        /// Stops the watcher. SCAN_STOP and the end of scanning come through Watcher_Stopped.
+        /// </summary>
+        public void StopBleDeviceWatcher()
+        {
+            watcher?.Stop();
         }
 
         private void Watcher_Stopped(BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementWatcherStoppedEventArgs args)

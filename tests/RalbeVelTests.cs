@@ -15,9 +15,15 @@ namespace GarvaTor.Tests
     /// </summary>
     public class RalbeVelTests
     {
+        // Two header lines, then rows in the 7-field form (the first one CSV-quoted) and the 5-field
+        // form, and a row with too few fields, which is skipped.
         const string Table = "name,models,type\n\"header\"\n"
             + "1,x,\"[\"\"ab\"\",\"\"ac\"\"]\",y,plain,Plain,\"{\"\"v\"\":true,\"\"p\"\":true,\"\"r\"\":false}\"\n"
-            + "x,[\"cd\"],solacepro,Solace,{\"t\":true}\n";
+            + "x,[\"cd\"],solacepro,Solace,{\"t\":true}\n"
+            + "2,x,[\"gu\"],y,gush2,Gush,{\"v\":true,\"o\":true}\n"
+            + "x,[\"po\"],pos,Pos,{\"v\":true,\"pos\":true}\n"
+            + "3,x,[\"su\"],y,suck,Suck,{\"s\":true,\"pos\":true}\n"
+            + "4,x,[\"zz\"],y\n";
 
         readonly RalbeVel lib = new RalbeVel();
         readonly ConcurrentQueue<BrilenorToy> added = new ConcurrentQueue<BrilenorToy>();
@@ -60,18 +66,80 @@ namespace GarvaTor.Tests
             return status.Single();
         }
 
-        [Fact]
-        public void ScanFindsToyWithCommandsFromTable()
+        /// <summary>
+        /// Reads the table, scans the given toys, all valid, and stops the scan.
+        /// </summary>
+        void Scan(params BluetoothLEDevice[] toys)
         {
             Assert.Equal(InitSupportCommandStatus.SUCCESS, InitSupport(Table));
-            var toy = Toy(0xA1B2C3D4E5F6, "ac");
-            BluetoothLEDevice.InRange.Add(toy);
+            BluetoothLEDevice.InRange.AddRange(toys);
+            lib.StartBleDeviceWatcher();
+            Until(() => added.Count == toys.Length);
+            lib.StopBleDeviceWatcher();
+        }
+
+        void Connect(BluetoothLEDevice toy)
+        {
+            int before = log.Count(l => l == $"connect {toy.DeviceId} True");
+            lib.ConnectToy(toy.DeviceId);
+            Until(() => log.Count(l => l == $"connect {toy.DeviceId} True") == before + 1);
+        }
+
+        [Fact]
+        public void InitSupportGivesEachModelItsCommands()
+        {
+            BluetoothLEDevice ab = Toy(1, "ab"), ac = Toy(2, "ac"), cd = Toy(3, "cd"), po = Toy(4, "po"), su = Toy(5, "su"), zz = Toy(6, "zz");
+            Scan(ab, ac, cd, po, su, zz);
+
+            Assert.Equal(new[] { BrilenorCommandType.VIBRATE, BrilenorCommandType.PUMP }, lib.GetSupportedCommandsById(ab.DeviceId));
+            Assert.Equal(lib.GetSupportedCommandsById(ab.DeviceId), lib.GetSupportedCommandsById(ac.DeviceId));
+            Assert.Equal(new[] { BrilenorCommandType.THRUSTRING }, lib.GetSupportedCommandsById(cd.DeviceId));
+            Assert.Equal(new[] { BrilenorCommandType.VIBRATE, BrilenorCommandType.POSITION }, lib.GetSupportedCommandsById(po.DeviceId));
+            Assert.Equal(new[] { BrilenorCommandType.SUCTION, BrilenorCommandType.POSITION }, lib.GetSupportedCommandsById(su.DeviceId));
+            Assert.Empty(lib.GetSupportedCommandsById(zz.DeviceId));
+
+            Assert.Equal(InitSupportCommandStatus.FAILED, InitSupport(Table + "x,[\"ab\"],again,Again,{\"v\":true}\n"));
+        }
+
+        [Fact]
+        public void ScanListsEachValidToyOnceUntilStopped()
+        {
+            Assert.Equal(InitSupportCommandStatus.SUCCESS, InitSupport(Table));
+            var foreign = new BluetoothLEDevice(7, "Foreign", new[] { Guid.NewGuid() }, Guid.NewGuid());
+            var silent = new BluetoothLEDevice(8, "Silent", new Guid[0], Guid.NewGuid());
+            var other = new Guid("78790001-0000-0000-e0a9-e50e24dcca9e");
+            BluetoothLEDevice.InRange.AddRange(new[] { foreign, silent, Toy(0xA1B2C3D4E5F6, "cd"), new BluetoothLEDevice(9, "Other", new[] { other }, other) });
 
             lib.StartBleDeviceWatcher();
-            Until(() => added.Count == 1);
+            Until(() => added.Count == 2);
+            lib.StopBleDeviceWatcher();
+            lib.StartBleDeviceWatcher();
+            Until(() => log.Count(l => l == "SCAN_START ") == 2);
+            lib.StopBleDeviceWatcher();
 
-            Assert.Equal("plain", added.Single().type);
-            Assert.Equal(new[] { BrilenorCommandType.VIBRATE, BrilenorCommandType.PUMP }, lib.GetSupportedCommandsById(toy.DeviceId));
+            Assert.Equal(new[] { "SCAN_START ", "SCAN_STOP ", "SCAN_START ", "SCAN_STOP " }, log.Where(l => l.StartsWith("SCAN")));
+            var toys = added.ToArray();
+            Assert.Equal(2, toys.Length);
+            Assert.Equal(("BluetoothLE#a1b2c3d4e5f6", "Toy cd", "a1:b2:c3:d4:e5:f6", "solacepro"), (toys[0].id, toys[0].name, toys[0].mac, toys[0].type));
+            Assert.Equal(("Other", "unknown"), (toys[1].name, toys[1].type));
+        }
+
+        [Fact]
+        public void ConnectToyTurnsNotificationsOn()
+        {
+            var ab = Toy(1, "ab");
+            var serviceless = new BluetoothLEDevice(2, "Serviceless", new[] { Uuid("ac", "0001") }, Guid.NewGuid());
+            Scan(ab, serviceless);
+            lib.StartBleDeviceWatcher();
+            lib.ConnectToy(ab.DeviceId);
+            Until(() => log.Contains($"FAILED_SCANNINGING_NOW {ab.DeviceId}"));
+            lib.StopBleDeviceWatcher();
+
+            Connect(ab);
+            Assert.True(ab.NotificationsOn);
+
+            lib.ConnectToy(serviceless.DeviceId);
+            Until(() => log.Contains($"connect {serviceless.DeviceId} False"));
         }
     }
 }
