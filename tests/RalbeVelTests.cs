@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using GarvaTor;
 using Windows.Devices.Bluetooth;
+using Windows.Devices.Radios;
 using Xunit;
 
 namespace GarvaTor.Tests
@@ -113,15 +114,16 @@ namespace GarvaTor.Tests
             lib.StartBleDeviceWatcher();
             Until(() => added.Count == 2);
             lib.StopBleDeviceWatcher();
+            BluetoothLEDevice.InRange.Add(Toy(10, "ab"));
             lib.StartBleDeviceWatcher();
-            Until(() => log.Count(l => l == "SCAN_START ") == 2);
+            Until(() => added.Count == 3);
             lib.StopBleDeviceWatcher();
 
             Assert.Equal(new[] { "SCAN_START ", "SCAN_STOP ", "SCAN_START ", "SCAN_STOP " }, log.Where(l => l.StartsWith("SCAN")));
             var toys = added.ToArray();
-            Assert.Equal(2, toys.Length);
+            Assert.Equal(new[] { "Toy cd", "Other", "Toy ab" }, toys.Select(t => t.name));
             Assert.Equal(("BluetoothLE#a1b2c3d4e5f6", "Toy cd", "a1:b2:c3:d4:e5:f6", "solacepro"), (toys[0].id, toys[0].name, toys[0].mac, toys[0].type));
-            Assert.Equal(("Other", "unknown"), (toys[1].name, toys[1].type));
+            Assert.Equal("unknown", toys[1].type);
         }
 
         [Fact]
@@ -140,6 +142,170 @@ namespace GarvaTor.Tests
 
             lib.ConnectToy(serviceless.DeviceId);
             Until(() => log.Contains($"connect {serviceless.DeviceId} False"));
+        }
+
+        [Fact]
+        public void CheckBLEEnableReportsAdapterAndRadio()
+        {
+            CheckBLEResultStatus Check()
+            {
+                var status = new ConcurrentQueue<CheckBLEResultStatus>();
+                lib.CheckBLEEnable(status.Enqueue);
+                Until(() => status.Count == 1);
+                return status.Single();
+            }
+
+            try
+            {
+                Assert.Equal(CheckBLEResultStatus.BLE_ENABLE_OPEN, Check());
+                Radio.Radios[0].State = RadioState.Off;
+                Assert.Equal(CheckBLEResultStatus.BLE_ENABLE_CLOSE, Check());
+                BluetoothAdapter.Default = new BluetoothAdapter(false);
+                Assert.Equal(CheckBLEResultStatus.BLE_DISABLE, Check());
+                BluetoothAdapter.Default = null;
+                Assert.Equal(CheckBLEResultStatus.BLE_DISABLE, Check());
+            }
+            finally
+            {
+                Radio.Radios[0].State = RadioState.On;
+                BluetoothAdapter.Default = new BluetoothAdapter(true);
+            }
+        }
+
+        [Fact]
+        public void SendCommandsWritesEachCommandInOrder()
+        {
+            BluetoothLEDevice ab = Toy(1, "ab"), gu = Toy(2, "gu"), never = Toy(3, "cd");
+            Scan(ab, gu, never);
+            Connect(ab);
+            Connect(gu);
+
+            lib.SendCommands(ab.DeviceId, new[] { Command(BrilenorCommandType.VIBRATE, 5), Command(BrilenorCommandType.PUMP, 3) });
+            Until(() => ab.Received.Length == 2);
+            lib.SendCommands(ab.DeviceId, new[] { Command(BrilenorCommandType.POSITION, 4), Command(BrilenorCommandType.OSCILLATE, 1) });
+            Until(() => ab.Received.Length == 4);
+            lib.SendCommands(gu.DeviceId, new[] { Command(BrilenorCommandType.VIBRATE, 6) });
+            Until(() => gu.Received.Length == 1);
+            lib.SendCommands(never.DeviceId, new[] { Command(BrilenorCommandType.THRUSTRING, 2) });
+
+            Assert.Equal(new[] { "Vibrate:5;", "Air:Level:3;", "Depth:4;", "Slap:1;" }, ab.ReceivedText);
+            Assert.Equal(new[] { "Slap:6;" }, gu.ReceivedText);
+            Assert.Empty(never.Received);
+        }
+
+        static BrilenorCommand Command(BrilenorCommandType type, int value)
+        {
+            return new BrilenorCommand { commandType = type, value = value };
+        }
+
+        [Fact]
+        public void SendCommandsToSolaceProClampsTheFrame()
+        {
+            var cd = Toy(1, "cd");
+            Scan(cd);
+            Connect(cd);
+
+            var command = new BrilenorSolaceProCommand { speedLevel = 150, strokeLow = -5, strokeHigh = 40 };
+            lib.SendCommandsToSolacePro(cd.DeviceId, command);
+            Until(() => cd.Received.Length == 1);
+            lib.SendCommandsToSolacePro(cd.DeviceId, new BrilenorSolaceProCommand { speedLevel = 101, strokeLow = 20, strokeHigh = -1 });
+            Until(() => cd.Received.Length == 2);
+
+            Assert.Equal(new byte[] { 0x46, 0x4C, 0x56, 0x53, 0x3A, 100, 0, 40, 0x3B }, cd.Received[0]);
+            Assert.Equal(new byte[] { 0x46, 0x4C, 0x56, 0x53, 0x3A, 100, 20, 0, 0x3B }, cd.Received[1]);
+            Assert.Equal((100, 0, 40), (command.speedLevel, command.strokeLow, command.strokeHigh));
+        }
+
+        [Fact]
+        public void StopSendsZeroForEachSupportedCommand()
+        {
+            BluetoothLEDevice ab = Toy(1, "ab"), unknown = Toy(2, "xy");
+            Scan(ab, unknown);
+            Connect(ab);
+            Connect(unknown);
+
+            lib.Stop(ab.DeviceId);
+            Until(() => ab.Received.Length == 2);
+            lib.Stop(ab.DeviceId);
+            Until(() => ab.Received.Length == 4);
+            lib.SendCommands(unknown.DeviceId, new[] { Command(BrilenorCommandType.VIBRATE, 1) });
+            Until(() => unknown.Received.Length == 1);
+            lib.Stop(unknown.DeviceId);
+
+            Assert.Equal(new[] { "Vibrate:0;", "Air:Level:0;", "Vibrate:0;", "Air:Level:0;" }, ab.ReceivedText);
+            Assert.Single(unknown.Received);
+        }
+
+        [Fact]
+        public void EventsAPISwitchesReportingOnAndOff()
+        {
+            BluetoothLEDevice ab = Toy(1, "ab"), cd = Toy(2, "cd");
+            Scan(ab, cd);
+            Connect(ab);
+            Connect(cd);
+
+            lib.StartEventsAPI(ab.DeviceId);
+            Until(() => ab.Received.Length == 2);
+            lib.StopEventsAPI(ab.DeviceId);
+            Until(() => ab.Received.Length == 4);
+            lib.StopEventsAPI(cd.DeviceId);
+            Until(() => cd.Received.Length == 2);
+            lib.StartEventsAPI(cd.DeviceId, 1);
+            lib.StartEventsAPI(cd.DeviceId);
+            Until(() => cd.Received.Length == 6);
+
+            Assert.Equal(new[] { "Notify:On;", "Gser:3;", "Notify:Off;", "Gser:0;" }, ab.ReceivedText);
+            Assert.Equal(new[] { "Notify:Off;", "EM", "Notify:On;", "SGM", "Notify:On;", "BM" }, cd.ReceivedText);
+        }
+
+        [Fact]
+        public void ReportsBecomeEvents()
+        {
+            var ab = Toy(1, "ab");
+            Scan(ab);
+            Connect(ab);
+
+            ab.SendReport("Evt:2:1:37;");
+            ab.SendReport("Gser:4:0;");
+            ab.SendReport("H:10:50");
+
+            var id = ab.DeviceId;
+            Until(() => log.Count(l => l.StartsWith("report")) == 3);
+            Assert.Equal(new[] { $"report {id} 2 1 37", $"report {id} SHAKE -1 20", $"report {id} STROKE_SPEED_POSITION 10 50" }, log.Where(l => l.StartsWith("report")));
+        }
+
+        [Fact]
+        public void DisConnectToyStopsReports()
+        {
+            var ab = Toy(1, "ab");
+            Scan(ab);
+            Connect(ab);
+
+            lib.DisConnectToy(ab.DeviceId);
+            Until(() => !ab.NotificationsOn);
+            ab.SendReport("H:10:50");
+
+            Assert.DoesNotContain(log, l => l.StartsWith("report"));
+        }
+
+        [Fact]
+        public void DroppedLinkDisconnectsUntilConnectedAgain()
+        {
+            var ab = Toy(1, "ab");
+            Scan(ab);
+            Connect(ab);
+            lib.SendCommands(ab.DeviceId, new[] { Command(BrilenorCommandType.VIBRATE, 1) });
+            Until(() => ab.Received.Length == 1);
+
+            ab.DropLink();
+            Until(() => log.Contains($"connect {ab.DeviceId} False"));
+            lib.SendCommands(ab.DeviceId, new[] { Command(BrilenorCommandType.VIBRATE, 2) });
+            Assert.Single(ab.Received);
+
+            Connect(ab);
+            lib.SendCommands(ab.DeviceId, new[] { Command(BrilenorCommandType.VIBRATE, 3) });
+            Until(() => ab.Received.Length == 2);
+            Assert.Equal("Vibrate:3;", ab.ReceivedText[1]);
         }
     }
 }
