@@ -79,6 +79,13 @@ namespace GarvaTor.Tests
             lib.StopBleDeviceWatcher();
         }
 
+        void ScanAndConnect(params BluetoothLEDevice[] toys)
+        {
+            Scan(toys);
+            foreach (var toy in toys)
+                Connect(toy);
+        }
+
         void Connect(BluetoothLEDevice toy)
         {
             int before = log.Count(l => l == $"connect {toy.DeviceId} True");
@@ -202,8 +209,7 @@ namespace GarvaTor.Tests
         public void SendCommandsToSolaceProClampsTheFrame()
         {
             var cd = Toy(1, "cd");
-            Scan(cd);
-            Connect(cd);
+            ScanAndConnect(cd);
 
             var command = new BrilenorSolaceProCommand { speedLevel = 150, strokeLow = -5, strokeHigh = 40 };
             lib.SendCommandsToSolacePro(cd.DeviceId, command);
@@ -220,9 +226,7 @@ namespace GarvaTor.Tests
         public void StopSendsZeroForEachSupportedCommand()
         {
             BluetoothLEDevice ab = Toy(1, "ab"), unknown = Toy(2, "xy");
-            Scan(ab, unknown);
-            Connect(ab);
-            Connect(unknown);
+            ScanAndConnect(ab, unknown);
 
             lib.Stop(ab.DeviceId);
             Until(() => ab.Received.Length == 2);
@@ -240,9 +244,7 @@ namespace GarvaTor.Tests
         public void EventsAPISwitchesReportingOnAndOff()
         {
             BluetoothLEDevice ab = Toy(1, "ab"), cd = Toy(2, "cd");
-            Scan(ab, cd);
-            Connect(ab);
-            Connect(cd);
+            ScanAndConnect(ab, cd);
 
             lib.StartEventsAPI(ab.DeviceId);
             Until(() => ab.Received.Length == 2);
@@ -262,8 +264,7 @@ namespace GarvaTor.Tests
         public void ReportsBecomeEvents()
         {
             var ab = Toy(1, "ab");
-            Scan(ab);
-            Connect(ab);
+            ScanAndConnect(ab);
 
             ab.SendReport("Evt:2:1:37;");
             ab.SendReport("Gser:4:0;");
@@ -278,8 +279,7 @@ namespace GarvaTor.Tests
         public void DisConnectToyStopsReports()
         {
             var ab = Toy(1, "ab");
-            Scan(ab);
-            Connect(ab);
+            ScanAndConnect(ab);
 
             lib.DisConnectToy(ab.DeviceId);
             Until(() => !ab.NotificationsOn);
@@ -292,8 +292,7 @@ namespace GarvaTor.Tests
         public void DroppedLinkDisconnectsUntilConnectedAgain()
         {
             var ab = Toy(1, "ab");
-            Scan(ab);
-            Connect(ab);
+            ScanAndConnect(ab);
             lib.SendCommands(ab.DeviceId, new[] { Command(BrilenorCommandType.VIBRATE, 1) });
             Until(() => ab.Received.Length == 1);
 
