@@ -87,7 +87,7 @@ foreach (var toy in new[] { vibe, solace })
 
 Console.WriteLine($"The host drops the link of {vibe.Name}.");
 vibe.DropLink();
-WaitFor("the dropped link", () => events.Any(e => e.EndsWith("connected=False")));
+WaitFor("the dropped link", () => events.Count(e => e.EndsWith("connected=False")) == 3);
 
 static BluetoothLEDevice Toy(ulong address, string name, string symbol)
 {

@@ -16,9 +16,8 @@ using Windows.Devices.Radios;
 namespace GarvaTor
 {
     /// <summary>
-    /// Keeps one scanner and connection state for every toy seen. The four caches are keyed by the
-    /// service uuid, readId and writeId strings built in OnAdvertisementReceived, so those strings
-    /// must stay stable for a toy.
+    /// Keeps one scanner and connection state for every toy seen. The caches are keyed by the toy's
+    /// id, so two toys of the same model keep their own service and characteristics.
     /// </summary>
     public class RalbeVel
     {
@@ -634,6 +633,9 @@ namespace GarvaTor
                         }
 
 
+                        // Lookups of several advertisements can finish at once on different
+                        // threads, so the check and the add below run under one lock.
+                        lock (toyList)
                         if (isValidDevice)
                         {
                             bool isExists = false;
@@ -751,9 +753,9 @@ namespace GarvaTor
             var toy = toyList.Find(t => t.id == id);
             try
             {
-                if (toy != null && !string.IsNullOrEmpty(toy.uuid) && !readCharacteristic.ContainsKey(toy.readId))
+                if (toy != null && !string.IsNullOrEmpty(toy.uuid) && !readCharacteristic.ContainsKey(toy.id))
                 {
-                    if (!serviceCache.ContainsKey(toy.uuid))
+                    if (!serviceCache.ContainsKey(toy.id))
                     {
                         // A service is fetched from the device only on the first connect, or after
                         // a session close has removed it from serviceCache.
@@ -782,7 +784,7 @@ namespace GarvaTor
                                     // toy's cached service and characteristics.
                                     serviceSession.SessionStatusChanged += Session_SessionStatusChanged;
 
-                                    serviceCache.Add(toy.uuid, deviceServiceResult.Services[0]);
+                                    serviceCache.Add(toy.id, deviceServiceResult.Services[0]);
                                     device = null;
 
                                 }
@@ -802,6 +804,7 @@ namespace GarvaTor
                             {
                                 if (connectChangeEvent != null)
                                     connectChangeEvent(toy.id, false);
+                                return;
                             }
                         }
                         else
@@ -816,9 +819,9 @@ namespace GarvaTor
 
 
 
-                    // serviceCache must hold toy.uuid here. Every failed lookup above either
-                    // returns or reports a failure before this point.
-                    GattCharacteristicsResult result = await serviceCache[toy.uuid].GetCharacteristicsForUuidAsync(
+                    // serviceCache must hold toy.id here. Every failed lookup above reports the
+                    // failure and returns before this point.
+                    GattCharacteristicsResult result = await serviceCache[toy.id].GetCharacteristicsForUuidAsync(
                                             new Guid(toy.readId),
                                             BluetoothCacheMode.Cached);
 
@@ -831,7 +834,7 @@ namespace GarvaTor
                         await result.Characteristics[0].WriteClientCharacteristicConfigurationDescriptorAsync(
                                             GattClientCharacteristicConfigurationDescriptorValue.Notify);
 
-                        readCharacteristic.Add(toy.readId, result.Characteristics[0]);
+                        readCharacteristic.Add(toy.id, result.Characteristics[0]);
 
                         result.Characteristics[0].ValueChanged += RalbeVel_ValueChanged;
 
@@ -864,11 +867,18 @@ namespace GarvaTor
 
             var toy = toyList.Find(t => t.id == id);
 
-            // This only turns notifications off. The caches are kept, so a later ConnectToy call
-            // skips the connect because readId is still present.
-            if (toy != null && readCharacteristic.ContainsKey(toy.readId))
-                await readCharacteristic[toy.readId].WriteClientCharacteristicConfigurationDescriptorAsync(
+            // This turns notifications off and drops the read characteristic, so a later
+            // ConnectToy call subscribes again. The service and write characteristic stay cached.
+            if (toy != null && readCharacteristic.ContainsKey(toy.id))
+            {
+                readCharacteristic[toy.id].ValueChanged -= RalbeVel_ValueChanged;
+                await readCharacteristic[toy.id].WriteClientCharacteristicConfigurationDescriptorAsync(
                                     GattClientCharacteristicConfigurationDescriptorValue.None);
+                readCharacteristic.Remove(toy.id);
+                toy.connected = false;
+                if (connectChangeEvent != null)
+                    connectChangeEvent(toy.id, false);
+            }
         }
         /// <summary>
         /// A Closed status clears all three caches for the toy. The next ConnectToy then reconnects
@@ -880,17 +890,17 @@ namespace GarvaTor
 
             if (args.Status == GattSessionStatus.Closed)
             {
-                if (readCharacteristic.ContainsKey(toy.readId))
-                    await readCharacteristic[toy.readId].WriteClientCharacteristicConfigurationDescriptorAsync(
+                if (readCharacteristic.ContainsKey(toy.id))
+                    await readCharacteristic[toy.id].WriteClientCharacteristicConfigurationDescriptorAsync(
                                         GattClientCharacteristicConfigurationDescriptorValue.None);
-                if (serviceCache.ContainsKey(toy.uuid))
-                    serviceCache.Remove(toy.uuid);
+                if (serviceCache.ContainsKey(toy.id))
+                    serviceCache.Remove(toy.id);
 
-                if (writeCharacteristic.ContainsKey(toy.writeId))
-                    writeCharacteristic.Remove(toy.writeId);
+                if (writeCharacteristic.ContainsKey(toy.id))
+                    writeCharacteristic.Remove(toy.id);
 
-                if (readCharacteristic.ContainsKey(toy.readId))
-                    readCharacteristic.Remove(toy.readId);
+                if (readCharacteristic.ContainsKey(toy.id))
+                    readCharacteristic.Remove(toy.id);
 
                 toy.connected = false;
 
@@ -932,15 +942,15 @@ namespace GarvaTor
 
                     if (toy != null && !string.IsNullOrEmpty(toy.uuid))
                     {
-                        if (!writeCharacteristic.ContainsKey(toy.writeId))
+                        if (!writeCharacteristic.ContainsKey(toy.id))
                         {
                             // A write characteristic is fetched only for a toy that ConnectToy has
                             // finished with. Before that the method returns without reporting
                             // anything.
-                            if (!serviceCache.ContainsKey(toy.uuid) || !readCharacteristic.ContainsKey(toy.readId))
+                            if (!serviceCache.ContainsKey(toy.id) || !readCharacteristic.ContainsKey(toy.id))
                                 return;
 
-                            GattCharacteristicsResult result = await serviceCache[toy.uuid].GetCharacteristicsForUuidAsync(
+                            GattCharacteristicsResult result = await serviceCache[toy.id].GetCharacteristicsForUuidAsync(
                                                     new Guid(toy.writeId),
                                                     BluetoothCacheMode.Cached);
                             if (result.Status == GattCommunicationStatus.Success)
@@ -950,7 +960,7 @@ namespace GarvaTor
                                     var tttt = result.Characteristics[0].UserDescription;
                                 });
 
-                                writeCharacteristic.Add(toy.writeId, result.Characteristics[0]);
+                                writeCharacteristic[toy.id] = result.Characteristics[0];
                                 var writer = new DataWriter();
 
                                 // "Notify:On;" is written before the mode command, and each write
@@ -1009,7 +1019,7 @@ namespace GarvaTor
 
                             IBuffer buffer = writer.DetachBuffer();
 
-                            if (await writeCharacteristic[toy.writeId].WriteValueAsync(buffer) != GattCommunicationStatus.Success)
+                            if (await writeCharacteristic[toy.id].WriteValueAsync(buffer) != GattCommunicationStatus.Success)
                             {
                                 if (brilenorMessageEvent != null)
                                     brilenorMessageEvent(BrilenorNotifyType.EXECUTE_FAILED, id);
@@ -1030,7 +1040,7 @@ namespace GarvaTor
 
                             buffer = writer.DetachBuffer();
 
-                            if (await writeCharacteristic[toy.writeId].WriteValueAsync(buffer) != GattCommunicationStatus.Success)
+                            if (await writeCharacteristic[toy.id].WriteValueAsync(buffer) != GattCommunicationStatus.Success)
                             {
                                 if (brilenorMessageEvent != null)
                                     brilenorMessageEvent(BrilenorNotifyType.EXECUTE_FAILED, id);
@@ -1062,12 +1072,12 @@ namespace GarvaTor
                 {
                     if (toy != null && !string.IsNullOrEmpty(toy.uuid))
                     {
-                        if (!writeCharacteristic.ContainsKey(toy.writeId))
+                        if (!writeCharacteristic.ContainsKey(toy.id))
                         {
-                            if (!serviceCache.ContainsKey(toy.uuid) || !readCharacteristic.ContainsKey(toy.readId))
+                            if (!serviceCache.ContainsKey(toy.id) || !readCharacteristic.ContainsKey(toy.id))
                                 return;
 
-                            GattCharacteristicsResult result = await serviceCache[toy.uuid].GetCharacteristicsForUuidAsync(
+                            GattCharacteristicsResult result = await serviceCache[toy.id].GetCharacteristicsForUuidAsync(
                                                     new Guid(toy.writeId),
                                                     BluetoothCacheMode.Cached);
                             if (result.Status == GattCommunicationStatus.Success)
@@ -1077,7 +1087,7 @@ namespace GarvaTor
                                     var tttt = result.Characteristics[0].UserDescription;
                                 });
 
-                                writeCharacteristic.Add(toy.writeId, result.Characteristics[0]);
+                                writeCharacteristic[toy.id] = result.Characteristics[0];
                                 var writer = new DataWriter();
 
                                 writer.WriteBytes(System.Text.Encoding.UTF8.GetBytes("Notify:Off;"));
@@ -1116,7 +1126,7 @@ namespace GarvaTor
 
                             IBuffer buffer = writer.DetachBuffer();
 
-                            await writeCharacteristic[toy.writeId].WriteValueAsync(buffer);
+                            await writeCharacteristic[toy.id].WriteValueAsync(buffer);
 
 
 
@@ -1133,7 +1143,7 @@ namespace GarvaTor
 
                             buffer = writer.DetachBuffer();
 
-                            await writeCharacteristic[toy.writeId].WriteValueAsync(buffer);
+                            await writeCharacteristic[toy.id].WriteValueAsync(buffer);
                         }
                     }
                 }
@@ -1228,12 +1238,12 @@ namespace GarvaTor
                 {
 
 
-                    if (!writeCharacteristic.ContainsKey(toy.writeId))
+                    if (!writeCharacteristic.ContainsKey(toy.id))
                     {
-                        if (!serviceCache.ContainsKey(toy.uuid) || !readCharacteristic.ContainsKey(toy.readId))
+                        if (!serviceCache.ContainsKey(toy.id) || !readCharacteristic.ContainsKey(toy.id))
                             return;
 
-                        GattCharacteristicsResult result = await serviceCache[toy.uuid].GetCharacteristicsForUuidAsync(
+                        GattCharacteristicsResult result = await serviceCache[toy.id].GetCharacteristicsForUuidAsync(
                                                 new Guid(toy.writeId),
                                                 BluetoothCacheMode.Cached);
                         if (result.Status == GattCommunicationStatus.Success)
@@ -1243,7 +1253,7 @@ namespace GarvaTor
                                 var tttt = result.Characteristics[0].UserDescription;
                             });
 
-                            writeCharacteristic.Add(toy.writeId, result.Characteristics[0]);
+                            writeCharacteristic[toy.id] = result.Characteristics[0];
 
 
 
@@ -1417,7 +1427,7 @@ namespace GarvaTor
 
                             IBuffer buffer = writer.DetachBuffer();
 
-                            if (await writeCharacteristic[toy.writeId].WriteValueAsync(buffer) != GattCommunicationStatus.Success)
+                            if (await writeCharacteristic[toy.id].WriteValueAsync(buffer) != GattCommunicationStatus.Success)
                             {
                                 if (brilenorMessageEvent != null)
                                     brilenorMessageEvent(BrilenorNotifyType.EXECUTE_FAILED,id);
@@ -1454,12 +1464,12 @@ namespace GarvaTor
                 {
 
 
-                    if (!writeCharacteristic.ContainsKey(toy.writeId))
+                    if (!writeCharacteristic.ContainsKey(toy.id))
                     {
-                        if (!serviceCache.ContainsKey(toy.uuid) || !readCharacteristic.ContainsKey(toy.readId))
+                        if (!serviceCache.ContainsKey(toy.id) || !readCharacteristic.ContainsKey(toy.id))
                             return;
 
-                        GattCharacteristicsResult result = await serviceCache[toy.uuid].GetCharacteristicsForUuidAsync(
+                        GattCharacteristicsResult result = await serviceCache[toy.id].GetCharacteristicsForUuidAsync(
                                                 new Guid(toy.writeId),
                                                 BluetoothCacheMode.Cached);
                         if (result.Status == GattCommunicationStatus.Success)
@@ -1469,7 +1479,7 @@ namespace GarvaTor
                                 var tttt = result.Characteristics[0].UserDescription;
                             });
 
-                            writeCharacteristic.Add(toy.writeId, result.Characteristics[0]);
+                            writeCharacteristic[toy.id] = result.Characteristics[0];
 
 
 
@@ -1592,7 +1602,7 @@ namespace GarvaTor
 
                         IBuffer buffer1 = writer.DetachBuffer();
 
-                        if (await writeCharacteristic[toy.writeId].WriteValueAsync(buffer1) != GattCommunicationStatus.Success)
+                        if (await writeCharacteristic[toy.id].WriteValueAsync(buffer1) != GattCommunicationStatus.Success)
                         {
                             if (brilenorMessageEvent != null)
                                 brilenorMessageEvent(BrilenorNotifyType.EXECUTE_FAILED,id);
@@ -1627,12 +1637,12 @@ namespace GarvaTor
 
                 if (toy != null && !string.IsNullOrEmpty(toy.uuid))
                 {
-                    if (!writeCharacteristic.ContainsKey(toy.writeId))
+                    if (!writeCharacteristic.ContainsKey(toy.id))
                     {
-                        if (!serviceCache.ContainsKey(toy.uuid) || !readCharacteristic.ContainsKey(toy.readId))
+                        if (!serviceCache.ContainsKey(toy.id) || !readCharacteristic.ContainsKey(toy.id))
                             return;
 
-                        GattCharacteristicsResult result = await serviceCache[toy.uuid].GetCharacteristicsForUuidAsync(
+                        GattCharacteristicsResult result = await serviceCache[toy.id].GetCharacteristicsForUuidAsync(
                                                 new Guid(toy.writeId),
                                                 BluetoothCacheMode.Cached);
                         if (result.Status == GattCommunicationStatus.Success)
@@ -1642,7 +1652,7 @@ namespace GarvaTor
                                 var tttt = result.Characteristics[0].UserDescription;
                             });
 
-                            writeCharacteristic.Add(toy.writeId, result.Characteristics[0]);
+                            writeCharacteristic[toy.id] = result.Characteristics[0];
 
 
 
@@ -1803,7 +1813,7 @@ namespace GarvaTor
 
                             IBuffer buffer = writer.DetachBuffer();
 
-                            if (await writeCharacteristic[toy.writeId].WriteValueAsync(buffer) != GattCommunicationStatus.Success)
+                            if (await writeCharacteristic[toy.id].WriteValueAsync(buffer) != GattCommunicationStatus.Success)
                             {
                                 if (brilenorMessageEvent != null)
                                     brilenorMessageEvent(BrilenorNotifyType.EXECUTE_FAILED,id);

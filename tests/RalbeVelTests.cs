@@ -136,16 +136,17 @@ namespace GarvaTor.Tests
         [Fact]
         public void ConnectToyTurnsNotificationsOn()
         {
-            var ab = Toy(1, "ab");
+            BluetoothLEDevice ab = Toy(1, "ab"), sameModel = Toy(3, "ab");
             var serviceless = new BluetoothLEDevice(2, "Serviceless", new[] { Uuid("ac", "0001") }, Guid.NewGuid());
-            Scan(ab, serviceless);
+            Scan(ab, serviceless, sameModel);
             lib.StartBleDeviceWatcher();
             lib.ConnectToy(ab.DeviceId);
             Until(() => log.Contains($"FAILED_SCANNINGING_NOW {ab.DeviceId}"));
             lib.StopBleDeviceWatcher();
 
             Connect(ab);
-            Assert.True(ab.NotificationsOn);
+            Connect(sameModel);
+            Assert.True(ab.NotificationsOn && sameModel.NotificationsOn);
 
             lib.ConnectToy(serviceless.DeviceId);
             Until(() => log.Contains($"connect {serviceless.DeviceId} False"));
@@ -182,10 +183,11 @@ namespace GarvaTor.Tests
         [Fact]
         public void SendCommandsWritesEachCommandInOrder()
         {
-            BluetoothLEDevice ab = Toy(1, "ab"), gu = Toy(2, "gu"), never = Toy(3, "cd");
-            Scan(ab, gu, never);
+            BluetoothLEDevice ab = Toy(1, "ab"), gu = Toy(2, "gu"), never = Toy(3, "cd"), sameModel = Toy(4, "ab");
+            Scan(ab, gu, never, sameModel);
             Connect(ab);
             Connect(gu);
+            Connect(sameModel);
 
             lib.SendCommands(ab.DeviceId, new[] { Command(BrilenorCommandType.VIBRATE, 5), Command(BrilenorCommandType.PUMP, 3) });
             Until(() => ab.Received.Length == 2);
@@ -193,10 +195,13 @@ namespace GarvaTor.Tests
             Until(() => ab.Received.Length == 4);
             lib.SendCommands(gu.DeviceId, new[] { Command(BrilenorCommandType.VIBRATE, 6) });
             Until(() => gu.Received.Length == 1);
+            lib.SendCommands(sameModel.DeviceId, new[] { Command(BrilenorCommandType.ROTATE, 7) });
+            Until(() => sameModel.Received.Length == 1);
             lib.SendCommands(never.DeviceId, new[] { Command(BrilenorCommandType.THRUSTRING, 2) });
 
             Assert.Equal(new[] { "Vibrate:5;", "Air:Level:3;", "Depth:4;", "Slap:1;" }, ab.ReceivedText);
             Assert.Equal(new[] { "Slap:6;" }, gu.ReceivedText);
+            Assert.Equal(new[] { "Rotate:7;" }, sameModel.ReceivedText);
             Assert.Empty(never.Received);
         }
 
@@ -282,10 +287,15 @@ namespace GarvaTor.Tests
             ScanAndConnect(ab);
 
             lib.DisConnectToy(ab.DeviceId);
-            Until(() => !ab.NotificationsOn);
+            Until(() => log.Contains($"connect {ab.DeviceId} False"));
+            Assert.False(ab.NotificationsOn);
             ab.SendReport("H:10:50");
-
             Assert.DoesNotContain(log, l => l.StartsWith("report"));
+
+            Connect(ab);
+            ab.SendReport("H:10:50");
+            Until(() => log.Any(l => l.StartsWith("report")));
+            Assert.Single(log, l => l.StartsWith("report"));
         }
 
         [Fact]
