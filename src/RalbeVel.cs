@@ -53,13 +53,13 @@ namespace GarvaTor
         /// Holds every valid toy seen since start-up, with no duplicates by id. Entries are never
         /// removed, so a toy that was once seen stays addressable by id.
         /// </summary>
-        List<BrilenorToy1> toyList = new List<BrilenorToy1>();
+        List<ToyRecord> toyList = new List<ToyRecord>();
 
         /// <summary>
         /// An internal record per discovered toy. Only id, name, mac and type are copied out to the
         /// user interface.
         /// </summary>
-        class BrilenorToy1 {
+        class ToyRecord {
             public string id;
             public string name;
             public string type;
@@ -77,10 +77,10 @@ namespace GarvaTor
             /// </summary>
             public override bool Equals(object obj)
             {
-                return Equals(obj as BrilenorToy1);
+                return Equals(obj as ToyRecord);
             }
 
-            public bool Equals(BrilenorToy1 other)
+            public bool Equals(ToyRecord other)
             {
                 if (other == null) return false;
                 if (object.ReferenceEquals(this, other)) return true;
@@ -659,7 +659,7 @@ namespace GarvaTor
 
                                 Array.Reverse(bltAdd);
 
-                                BrilenorToy1 toy = new BrilenorToy1();
+                                ToyRecord toy = new ToyRecord();
 
                                 toy.id = device.DeviceId;
                                 toy.name = device.Name;
