@@ -43,7 +43,7 @@ namespace GarvaTor
 
         static RalbeVel instance;
 
-        bool isscaning = false;
+        bool isScanning = false;
 
 
 
@@ -552,7 +552,7 @@ namespace GarvaTor
         public void StartBleDeviceWatcher()
         {
 
-            // Each call creates a new watcher and subscribes to it. isscaning turns false only
+            // Each call creates a new watcher and subscribes to it. isScanning turns false only
             // through the Stopped event.
             watcher = new BluetoothLEAdvertisementWatcher();
             watcher.ScanningMode = BluetoothLEScanningMode.Active;
@@ -568,7 +568,7 @@ namespace GarvaTor
 
             // While this flag is set, connect, disconnect and send calls are refused with
             // FAILED_SCANNINGING_NOW.
-            isscaning = true;
+            isScanning = true;
             // Start the watcher.
             watcher.Start();
             
@@ -586,7 +586,7 @@ namespace GarvaTor
 
         private void Watcher_Stopped(BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementWatcherStoppedEventArgs args)
         {
-            isscaning = false;
+            isScanning = false;
             if (brilenorMessageEvent != null)
                 brilenorMessageEvent(BrilenorNotifyType.SCAN_STOP,"");
         }
@@ -743,7 +743,7 @@ namespace GarvaTor
         /// </summary>
         public async void ConnectToy(string id)
         {
-            if (isscaning)
+            if (isScanning)
             {
                 if (brilenorMessageEvent != null)
                     brilenorMessageEvent(BrilenorNotifyType.FAILED_SCANNINGING_NOW,id);
@@ -858,7 +858,7 @@ namespace GarvaTor
         }
 
         public async void DisConnectToy(string id) {
-            if (isscaning)
+            if (isScanning)
             {
                 if (brilenorMessageEvent != null)
                     brilenorMessageEvent(BrilenorNotifyType.FAILED_SCANNINGING_NOW, id);
@@ -1223,7 +1223,7 @@ namespace GarvaTor
         /// </summary>
         public async void SendCommands(string id, BrilenorCommand[] commands)
         {
-            if (isscaning)
+            if (isScanning)
             {
                 if (brilenorMessageEvent != null)
                     brilenorMessageEvent(BrilenorNotifyType.FAILED_SCANNINGING_NOW,id);
@@ -1449,7 +1449,7 @@ namespace GarvaTor
         /// </summary>
         public async void SendCommandsToSolacePro(string id, BrilenorSolaceProCommand commands)
         {
-            if (isscaning)
+            if (isScanning)
             {
                 if (brilenorMessageEvent != null)
                     brilenorMessageEvent(BrilenorNotifyType.FAILED_SCANNINGING_NOW,id);
@@ -1624,7 +1624,7 @@ namespace GarvaTor
         /// </summary>
         public async void Stop(string id)
         {
-            if (isscaning)
+            if (isScanning)
             {
                 if (brilenorMessageEvent != null)
                     brilenorMessageEvent(BrilenorNotifyType.FAILED_SCANNINGING_NOW, id);
