@@ -224,7 +224,7 @@ namespace GarvaTor
                 // -13,-1:msg vibrate intensity(content format "PowerLevel=3")
                 // -20,-1:msg pattern(content format  "pattern=4;v=9000;p=7000¥")
                 // -26,-1:msg preset(content format  "preset=0")
-                var toyList = new List<BrilenorCommandType>();
+                var supportedCommands = new List<BrilenorCommandType>();
 
                 // Collapses doubled quotes, as found in CSV-quoted cells, so the bracketed name
                 // list and the brace content match the patterns below.
@@ -239,35 +239,35 @@ namespace GarvaTor
                     {
                         String line = lines[i];
 
-                        // toyList here is a local list of command types and is reused for each
+                        // supportedCommands holds this row's command types and is reused for each
                         // row. Clearing it keeps one row's commands from leaking into the next.
                         // ToArray below copies it, so the stored arrays are not affected.
-                        toyList.Clear();
+                        supportedCommands.Clear();
                         // ^.??,|\[.*\]|(?<=^|,)\w+|\{.*\}
-                        String pattern1 = "^.??,|\\[.*\\]|(?<=^|,)\\w+|\\{.*\\}";
+                        String tokenPattern = "^.??,|\\[.*\\]|(?<=^|,)\\w+|\\{.*\\}";
                         //获得匹配结果
-                        MatchCollection mRes = Regex.Matches(line, pattern1);
-                        List<String> commands = new List<String>();
+                        MatchCollection mRes = Regex.Matches(line, tokenPattern);
+                        List<String> tokens = new List<String>();
 
 
                         foreach (Match match in mRes)
                         {
-                            commands.Add(match.Value);
+                            tokens.Add(match.Value);
                         }
 
 
                         // In a 7-token row the names are token 2, the symbol token 4, the display
-                        // name token 5 and the feature object token 6. A 5-token row uses the same
-                        // fields shifted down by two.
-                        if (commands.Count == 7)
+                        // name token 5 and the feature object token 6. A 5-token row holds the same
+                        // fields as tokens 1, 2, 3 and 4.
+                        if (tokens.Count == 7)
                         {
                             // Example: the token ["ab","cd"] becomes the keys ab and cd. Each key
                             // then maps to its own ToySupport built from this row.
-                            var supportedName = commands[2].Replace("[", "").Replace("]", "").Replace(@"\", "").Replace(@"""", "").Split(',');
+                            var supportedName = tokens[2].Replace("[", "").Replace("]", "").Replace(@"\", "").Replace(@"""", "").Split(',');
 
-                            String symbol = commands[4];
-                            String showName = commands[5];
-                            String contentJson = commands[6].Replace(" ", "").Replace("\"", "");
+                            String symbol = tokens[4];
+                            String showName = tokens[5];
+                            String contentJson = tokens[6].Replace(" ", "").Replace("\"", "");
 
                             // Spaces and quotes are removed from contentJson first, so a feature
                             // appears as key:true. The lookbehind then matches only that compact
@@ -279,7 +279,7 @@ namespace GarvaTor
                             // false, leaves the command out.
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.VIBRATE);
+                                supportedCommands.Add(BrilenorCommandType.VIBRATE);
                             }
 
 
@@ -288,7 +288,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.VIBRATE1);
+                                supportedCommands.Add(BrilenorCommandType.VIBRATE1);
                             }
 
 
@@ -297,7 +297,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.VIBRATE2);
+                                supportedCommands.Add(BrilenorCommandType.VIBRATE2);
                             }
 
 
@@ -306,7 +306,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.VIBRATE3);
+                                supportedCommands.Add(BrilenorCommandType.VIBRATE3);
                             }
 
 
@@ -315,7 +315,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.ROTATE);
+                                supportedCommands.Add(BrilenorCommandType.ROTATE);
                             }
 
 
@@ -324,7 +324,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.PUMP);
+                                supportedCommands.Add(BrilenorCommandType.PUMP);
                             }
 
 
@@ -333,7 +333,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.THRUSTRING);
+                                supportedCommands.Add(BrilenorCommandType.THRUSTRING);
                             }
 
 
@@ -342,7 +342,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.FINGERING);
+                                supportedCommands.Add(BrilenorCommandType.FINGERING);
                             }
                             
 
@@ -351,7 +351,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.SUCTION);
+                                supportedCommands.Add(BrilenorCommandType.SUCTION);
                             }
                             
 
@@ -360,7 +360,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.DEPTH);
+                                supportedCommands.Add(BrilenorCommandType.DEPTH);
                             }
 
 
@@ -370,7 +370,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.POSITION);
+                                supportedCommands.Add(BrilenorCommandType.POSITION);
                             }
 
 
@@ -379,7 +379,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.OSCILLATE);
+                                supportedCommands.Add(BrilenorCommandType.OSCILLATE);
                             }
 
 
@@ -389,7 +389,7 @@ namespace GarvaTor
 
                                 toySupport.type = symbol;
                                 toySupport.showName = showName;
-                                toySupport.supported = toyList.ToArray() ;
+                                toySupport.supported = supportedCommands.ToArray() ;
                                 // Dictionary.Add throws on a repeated model key. That exception
                                 // aborts the whole parse, which then reports FAILED.
                                 supportedCommandDic.Add(key.Trim(), toySupport);
@@ -397,20 +397,20 @@ namespace GarvaTor
 
                             
                         }
-                        else if (commands.Count == 5)
+                        else if (tokens.Count == 5)
                         {
-                            var supportedName = commands[1].Replace("[", "").Replace("]", "").Replace(@"\", "").Replace(@"""", "").Split(',');
+                            var supportedName = tokens[1].Replace("[", "").Replace("]", "").Replace(@"\", "").Replace(@"""", "").Split(',');
 
-                            String symbol = commands[2];
-                            String showName = commands[3];
-                            String contentJson = commands[4].Replace(" ", "").Replace("\"", "");
+                            String symbol = tokens[2];
+                            String showName = tokens[3];
+                            String contentJson = tokens[4].Replace(" ", "").Replace("\"", "");
 
                             mRes = Regex.Matches(contentJson, "(?<=v:)(false|true)");
 
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.VIBRATE);
+                                supportedCommands.Add(BrilenorCommandType.VIBRATE);
                             }
 
 
@@ -419,7 +419,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.VIBRATE1);
+                                supportedCommands.Add(BrilenorCommandType.VIBRATE1);
                             }
 
 
@@ -428,7 +428,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.VIBRATE2);
+                                supportedCommands.Add(BrilenorCommandType.VIBRATE2);
                             }
 
 
@@ -437,7 +437,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.VIBRATE3);
+                                supportedCommands.Add(BrilenorCommandType.VIBRATE3);
                             }
 
 
@@ -446,7 +446,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.ROTATE);
+                                supportedCommands.Add(BrilenorCommandType.ROTATE);
                             }
 
 
@@ -455,7 +455,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.PUMP);
+                                supportedCommands.Add(BrilenorCommandType.PUMP);
                             }
 
 
@@ -464,7 +464,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.THRUSTRING);
+                                supportedCommands.Add(BrilenorCommandType.THRUSTRING);
                             }
 
 
@@ -473,7 +473,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.FINGERING);
+                                supportedCommands.Add(BrilenorCommandType.FINGERING);
                             }
 
 
@@ -482,7 +482,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.SUCTION);
+                                supportedCommands.Add(BrilenorCommandType.SUCTION);
                             }
 
 
@@ -491,7 +491,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.DEPTH);
+                                supportedCommands.Add(BrilenorCommandType.DEPTH);
                             }
 
 
@@ -500,7 +500,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.POSITION);
+                                supportedCommands.Add(BrilenorCommandType.POSITION);
                             }
 
 
@@ -509,7 +509,7 @@ namespace GarvaTor
 
                             if (mRes.Count > 0 && mRes[0].Value == "true")
                             {
-                                toyList.Add(BrilenorCommandType.OSCILLATE);
+                                supportedCommands.Add(BrilenorCommandType.OSCILLATE);
                             }
 
 
@@ -521,7 +521,7 @@ namespace GarvaTor
 
                                 toySupport.type = symbol;
                                 toySupport.showName = showName;
-                                toySupport.supported = toyList.ToArray();
+                                toySupport.supported = supportedCommands.ToArray();
                                 supportedCommandDic.Add(key.Trim(), toySupport);
                             }
 
