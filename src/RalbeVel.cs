@@ -776,7 +776,7 @@ namespace GarvaTor
                                         // Reading Session off the calling thread seems to be
                                         // needed before it is used below; only the later read is
                                         // kept.
-                                        var session = deviceServiceResult.Services[0].Session;
+                                        _ = deviceServiceResult.Services[0].Session;
                                     });
 
                                     var serviceSession = deviceServiceResult.Services[0].Session;
@@ -957,7 +957,7 @@ namespace GarvaTor
                             {
                                 await Task.Run(() =>
                                 {
-                                    var tttt = result.Characteristics[0].UserDescription;
+                                    _ = result.Characteristics[0].UserDescription;
                                 });
 
                                 writeCharacteristic[toy.id] = result.Characteristics[0];
@@ -1084,7 +1084,7 @@ namespace GarvaTor
                             {
                                 await Task.Run(() =>
                                 {
-                                    var tttt = result.Characteristics[0].UserDescription;
+                                    _ = result.Characteristics[0].UserDescription;
                                 });
 
                                 writeCharacteristic[toy.id] = result.Characteristics[0];
@@ -1250,7 +1250,7 @@ namespace GarvaTor
                         {
                             await Task.Run(() =>
                             {
-                                var tttt = result.Characteristics[0].UserDescription;
+                                _ = result.Characteristics[0].UserDescription;
                             });
 
                             writeCharacteristic[toy.id] = result.Characteristics[0];
@@ -1476,7 +1476,7 @@ namespace GarvaTor
                         {
                             await Task.Run(() =>
                             {
-                                var tttt = result.Characteristics[0].UserDescription;
+                                _ = result.Characteristics[0].UserDescription;
                             });
 
                             writeCharacteristic[toy.id] = result.Characteristics[0];
@@ -1649,7 +1649,7 @@ namespace GarvaTor
                         {
                             await Task.Run(() =>
                             {
-                                var tttt = result.Characteristics[0].UserDescription;
+                                _ = result.Characteristics[0].UserDescription;
                             });
 
                             writeCharacteristic[toy.id] = result.Characteristics[0];
