@@ -673,7 +673,7 @@ namespace GarvaTor
                                     // Example: "4142..." gives 'A','B', which becomes the symbol
                                     // "ab" after zeros are removed and the text is lower-cased.
                                     String prefix = g.ToString().Split('-')[0].Substring(0, 4);
-                                    String symbol = GetTypeWithDigital(prefix);
+                                    String symbol = GetSymbolFromHex(prefix);
                                     toy.symbol = symbol.Replace("0","").ToLower();
                                     // The characteristic ids reuse the service uuid with the four
                                     // digits after the prefix replaced. Example: service
@@ -721,19 +721,17 @@ namespace GarvaTor
         }
 
         /// <summary>
-        /// Reads strType as two hex byte pairs and turns each into a character. strType must hold
+        /// Reads hex as two byte pairs and turns each into a character. hex must hold
         /// at least 4 hex digits, or int.Parse and Substring throw.
         /// </summary>
-        private string GetTypeWithDigital(string strType)
+        private string GetSymbolFromHex(string hex)
         {
-            int temptype = int.Parse(strType.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
-            int tempID = int.Parse(strType.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
+            int temptype = int.Parse(hex.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+            int tempID = int.Parse(hex.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
 
             char cType = System.Convert.ToChar(temptype);
             char cID = System.Convert.ToChar(tempID);
-            String symbol = cType.ToString() + cID.ToString();
-
-            return symbol;
+            return cType.ToString() + cID.ToString();
         }
 
 
@@ -836,7 +834,7 @@ namespace GarvaTor
 
                         readCharacteristic.Add(toy.id, result.Characteristics[0]);
 
-                        result.Characteristics[0].ValueChanged += RalbeVel_ValueChanged;
+                        result.Characteristics[0].ValueChanged += Characteristic_ValueChanged;
 
                         toy.connected = true;
 
@@ -871,7 +869,7 @@ namespace GarvaTor
             // ConnectToy call subscribes again. The service and write characteristic stay cached.
             if (toy != null && readCharacteristic.ContainsKey(toy.id))
             {
-                readCharacteristic[toy.id].ValueChanged -= RalbeVel_ValueChanged;
+                readCharacteristic[toy.id].ValueChanged -= Characteristic_ValueChanged;
                 await readCharacteristic[toy.id].WriteClientCharacteristicConfigurationDescriptorAsync(
                                     GattClientCharacteristicConfigurationDescriptorValue.None);
                 readCharacteristic.Remove(toy.id);
@@ -1159,7 +1157,7 @@ namespace GarvaTor
         /// Incoming notifications are UTF-8 text. They are routed by their marker: Evt, then Gser,
         /// then a leading "H:". Any other text is ignored.
         /// </summary>
-        private  void RalbeVel_ValueChanged(GattCharacteristic sender, GattValueChangedEventArgs args)
+        private  void Characteristic_ValueChanged(GattCharacteristic sender, GattValueChangedEventArgs args)
         {
             var data = DataReader.FromBuffer(args.CharacteristicValue);
             byte[] input = new byte[args.CharacteristicValue.Length];
