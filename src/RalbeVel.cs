@@ -1482,7 +1482,7 @@ namespace GarvaTor
 
 
                             string command = "";
-                            byte[] buffer = new byte[] { 0x46, 0x4C, 0x56, 0x53, 0x3A, 0x00, 0x00, 0x00, 0x3B };
+                            byte[] frame = new byte[] { 0x46, 0x4C, 0x56, 0x53, 0x3A, 0x00, 0x00, 0x00, 0x3B };
 
 
 
@@ -1520,22 +1520,22 @@ namespace GarvaTor
 
 
 
-                            buffer[5] = (byte)commands.speedLevel;
-                            buffer[6] = (byte)commands.strokeLow;
-                            buffer[7] = (byte)commands.strokeHigh;
+                            frame[5] = (byte)commands.speedLevel;
+                            frame[6] = (byte)commands.strokeLow;
+                            frame[7] = (byte)commands.strokeHigh;
 
                             // The bytes go through a UTF-8 string and back before they are
                             // written. This keeps them unchanged only while every byte stays below
                             // 0x80, which the 0 to 100 clamp ensures.
-                            command = System.Text.Encoding.UTF8.GetString(buffer);
+                            command = System.Text.Encoding.UTF8.GetString(frame);
 
                             var writer = new DataWriter();
 
                             writer.WriteBytes(System.Text.Encoding.UTF8.GetBytes(command));
 
-                            IBuffer buffer1 = writer.DetachBuffer();
+                            IBuffer buffer = writer.DetachBuffer();
 
-                            if (await result.Characteristics[0].WriteValueAsync(buffer1) != GattCommunicationStatus.Success)
+                            if (await result.Characteristics[0].WriteValueAsync(buffer) != GattCommunicationStatus.Success)
                             {
                                 if (brilenorMessageEvent != null)
                                     brilenorMessageEvent(BrilenorNotifyType.EXECUTE_FAILED,id);
@@ -1553,7 +1553,7 @@ namespace GarvaTor
                     else
                     {
 
-                        byte[] buffer = new byte[] { 0x46, 0x4C, 0x56, 0x53, 0x3A, 0x00, 0x00, 0x00, 0x3B };
+                        byte[] frame = new byte[] { 0x46, 0x4C, 0x56, 0x53, 0x3A, 0x00, 0x00, 0x00, 0x3B };
 
 
 
@@ -1588,19 +1588,19 @@ namespace GarvaTor
 
 
 
-                        buffer[5] = (byte)commands.speedLevel;
-                        buffer[6] = (byte)commands.strokeLow;
-                        buffer[7] = (byte)commands.strokeHigh;
+                        frame[5] = (byte)commands.speedLevel;
+                        frame[6] = (byte)commands.strokeLow;
+                        frame[7] = (byte)commands.strokeHigh;
 
-                        string command = System.Text.Encoding.UTF8.GetString(buffer);
+                        string command = System.Text.Encoding.UTF8.GetString(frame);
 
                         var writer = new DataWriter();
 
                         writer.WriteBytes(System.Text.Encoding.UTF8.GetBytes(command));
 
-                        IBuffer buffer1 = writer.DetachBuffer();
+                        IBuffer buffer = writer.DetachBuffer();
 
-                        if (await writeCharacteristic[toy.id].WriteValueAsync(buffer1) != GattCommunicationStatus.Success)
+                        if (await writeCharacteristic[toy.id].WriteValueAsync(buffer) != GattCommunicationStatus.Success)
                         {
                             if (brilenorMessageEvent != null)
                                 brilenorMessageEvent(BrilenorNotifyType.EXECUTE_FAILED,id);
