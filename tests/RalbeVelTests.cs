@@ -294,7 +294,6 @@ namespace GarvaTor.Tests
 
             Connect(ab);
             ab.SendReport("H:10:50");
-            Until(() => log.Any(l => l.StartsWith("report")));
             Assert.Single(log, l => l.StartsWith("report"));
         }
 
